@@ -1,0 +1,48 @@
+using RenreRen.CryptoAPI;
+using RenreRen.CryptoAPI.Behaviour;
+using Newtonsoft.Json;
+using System;
+
+namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
+{
+	internal class FindContainerHandler : BaseHandler
+	{
+		#region Public Methods
+
+		public override WebReportResponse Handle(string origin, WebReportMessage message)
+		{
+			var parameter = JsonConvert.DeserializeObject<FindContainerRequest>(message.Data);
+			try
+			{
+				var cp = CryptoBehaviourFactory.GetBehaviour(parameter.ProviderType);
+				var containerName = cp.GetContainerName(parameter.ContainerName);
+				var ret = CryptoEngine.FindContainer(containerName, parameter.ProviderType);
+				var response = new FindContainerResponse
+				{
+					ContainerExists = ret,
+					ContainerPath = parameter.ProviderType == 77 ? containerName : string.Empty
+				};
+				return new WebReportResponse
+				{
+					Success = true,
+					Data = response
+				};
+			}
+			catch (Exception e)
+			{
+				return new WebReportResponse
+				{
+					Success = false,
+					Message = e.Message,
+					Data = new
+					{
+						ErrorCode = -1,
+						ErrorString = e.Message
+					}
+				};
+			}
+		}
+
+		#endregion Public Methods
+	}
+}

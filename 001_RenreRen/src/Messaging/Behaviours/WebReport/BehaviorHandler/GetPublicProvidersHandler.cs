@@ -1,0 +1,20 @@
+using System.Linq;
+using RenreRen.CryptoAPI;
+
+namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
+{
+	internal class GetPublicProvidersHandler : BaseHandler
+	{
+		public override WebReportResponse Handle(string origin, WebReportMessage message)
+		{
+			var publishProviderTypes = new[] { CryptoProvider.VipNet, CryptoProvider.CryptoPro };
+			var allProviders = CryptoEngine.GetProvidersEx();
+
+			return new WebReportResponse
+			{
+				Success = true,
+				Data = allProviders.Where(c => publishProviderTypes.Cast<int>().Contains((int)c.ProviderCode))
+			};
+		}
+	}
+}

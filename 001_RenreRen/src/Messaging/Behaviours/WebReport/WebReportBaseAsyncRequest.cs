@@ -1,0 +1,7 @@
+namespace RenreRen.Messaging.Behaviours.WebReport
+{
+    public abstract class WebReportBaseAsyncRequest
+    {
+        public string ResultUrl { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using RenreRen.CryptoAPI;
+
+namespace RenreRen.Messaging.Behaviours.WebReport
+{
+    public class WebReportCertRequestData : WebReportBaseAsyncRequest
+    {
+        public CertRequestData CertRequestData { get; set; }
+    }
+}

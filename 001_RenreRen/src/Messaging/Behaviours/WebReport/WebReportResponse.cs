@@ -1,0 +1,6 @@
+namespace RenreRen.Messaging.Behaviours.WebReport
+{
+    public class WebReportResponse : MessageResponse
+    {
+    }
+}
