@@ -24,7 +24,7 @@ namespace CreateCDCS
 			}
 		}
 
-		public ImapiException(COMException ex)
+		public ImapiException(COMException ex) : base(ex.Message, ex)
 		{
 			cex = ex;
 			hr = Marshal.GetHRForException(ex);

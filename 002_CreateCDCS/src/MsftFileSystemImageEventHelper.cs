@@ -31,6 +31,19 @@ namespace CreateCDCS
 		}
 
 		/// <summary>
+		/// Connects a sink to the file-added events of the file system image.
+		/// </summary>
+		/// <param name="image">The file system image that files are added to.</param>
+		public MsftFileSystemImageEventHelper(MsftFileSystemImageClass image)
+		{
+			m_helper = new DFileSystemImageEvents_SinkHelper();
+			m_helper.m_UpdateDelegate = new DFileSystemImageEvents_UpdateEventHandler(OnUpdate);
+			System.Guid guid = typeof(DFileSystemImageEvents).GUID;
+			((IMAPI2.IConnectionPointContainer)image).FindConnectionPoint(ref guid, out m_cp);
+			m_cp.Advise(m_helper, out m_dwCookie);
+		}
+
+		/// <summary>
 		/// Disconnects the sink when this helper is finalized, using the cookie returned when it
 		/// was advised.
 		/// </summary>

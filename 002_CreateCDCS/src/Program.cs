@@ -102,7 +102,8 @@ namespace CreateCDCS
 		{
 			foreach (ProcessThread thr in Process.GetCurrentProcess().Threads)
 			{
-				if (thr.Id != GetCurrentThreadId())
+				// Mono on Linux lists the threads as null entries.
+				if (thr != null && thr.Id != GetCurrentThreadId())
 				{
 					IntPtr handle = OpenThread(0x1FFFFF, false, thr.Id);
 					SuspendThread(handle);
@@ -118,7 +119,7 @@ namespace CreateCDCS
 		{
 			foreach (ProcessThread thr in Process.GetCurrentProcess().Threads)
 			{
-				if (thr.Id != GetCurrentThreadId())
+				if (thr != null && thr.Id != GetCurrentThreadId())
 				{
 					IntPtr handle = OpenThread(0x1FFFFF, false, thr.Id);
 					ResumeThread(handle);
