@@ -1,4 +1,7 @@
+using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 
 namespace RenreRen.Common
 {
@@ -12,13 +15,28 @@ namespace RenreRen.Common
         {
             foreach (Process process in Process.GetProcesses())
             {
-                if (!IsCurrentProcess(process) && process.ProcessName.ToLower() == "renreren")
+                if (!IsCurrentProcess(process) && GetProgramName(process).ToLower() == "renreren")
                 {
                     return true;
                 }
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Under Mono another program's process is named after the runtime ("mono-sgen"); its
+        /// program is the .exe on the runtime's command line.
+        /// </summary>
+        private static string GetProgramName(Process process)
+        {
+            var commandLine = $"/proc/{process.Id}/cmdline";
+            if (!process.ProcessName.StartsWith("mono") || !File.Exists(commandLine))
+                return process.ProcessName;
+
+            var program = File.ReadAllText(commandLine).Split('\0')
+                .FirstOrDefault(arg => arg.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
+            return Path.GetFileNameWithoutExtension(program ?? process.ProcessName);
         }
 
         private static bool IsCurrentProcess(Process process)

@@ -142,7 +142,7 @@ namespace RenreRen.CryptoAPI
         /// Получить атрибуты subjectAltName из сертификата
         /// </summary>
         /// <param name="cert"></param>
-        static GeneralNameContainer[] GetSubjectAlterName(X509Certificate cert)
+        static GeneralNameContainer[] GetSubjectAlterName(Org.BouncyCastle.X509.X509Certificate cert)
         {
             var result = new List<GeneralNameContainer>();
 

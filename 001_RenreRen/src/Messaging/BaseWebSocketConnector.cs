@@ -14,7 +14,7 @@ namespace RenreRen.Messaging
     /// </summary>
     public abstract class BaseWebSocketConnector
     {
-        private readonly static Logger _logger = LogManager.GetCurrentClassLogger();
+        private readonly static NLog.Logger _logger = LogManager.GetCurrentClassLogger();
         /// <summary>
         /// Сервер без SSL.
         /// </summary>

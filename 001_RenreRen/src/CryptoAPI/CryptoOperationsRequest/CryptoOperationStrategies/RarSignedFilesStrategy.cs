@@ -65,10 +65,12 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies
 
             if (packInRarFile)
             {
-                return userCertsChecker
+                userCertsChecker
                     .Then(receiverCertsInstaller)
                     .Then(fileDownloader)
                     .Then(fileSigner);
+
+                return userCertsChecker;
             }
 
             // Only the last wrapper gets the request's ResultFileId. The one after signing gets

@@ -4,8 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using RenreRen.Common;
 using RenreRen.CryptoAPI;
 using GostCryptography.Base;
-using GostCryptography.MicrosoftCryptoApi;
-using GostCryptography.Reflection;
 using Newtonsoft.Json;
 using NLog;
 

@@ -2,6 +2,7 @@ using RenreRen.CryptoAPI;
 using RenreRen.HttpClient;
 using Newtonsoft.Json;
 using NLog;
+using NLog.Fluent;
 using System;
 using RenreRen.Common;
 

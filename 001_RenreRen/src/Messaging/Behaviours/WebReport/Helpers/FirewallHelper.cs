@@ -8,7 +8,16 @@ namespace RenreRen.Messaging.Behaviours.WebReport.Helpers
     {
         private static readonly Lazy<dynamic> _netFwPolicy = new Lazy<dynamic>(() =>
         {
-            var firewallPolicy = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
+            Type firewallPolicy;
+            try
+            {
+                firewallPolicy = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
+            }
+            catch (NotImplementedException)
+            {
+                // Mono has no COM class registry: the same as a missing class on Windows.
+                return null;
+            }
             if (firewallPolicy == null)
             {
                 return null;

@@ -9,6 +9,12 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
         private readonly IArchivator _archivator;
         private readonly string _zipEntryName;
 
+        public FileCompressor(IArchivator archivator, LocalSignRequestFileVm localSignRequestFileVm) : base(localSignRequestFileVm.ResultFileId)
+        {
+            _archivator = archivator;
+            _zipEntryName = localSignRequestFileVm.FileName;
+        }
+
         public override void Handle(LocalSignRequestFileVm file, string filePath)
         {
             if (NeedSkip(file.FileOperations))

@@ -7,6 +7,11 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
     {
         private readonly ICryptoEngine _cryptoEngine;
 
+        public FileDecrypter(ICryptoEngine cryptoEngine, LocalSignRequestFileVm localSignRequestFileVm) : base(localSignRequestFileVm.ResultFileId)
+        {
+            _cryptoEngine = cryptoEngine;
+        }
+
         public override void Handle(LocalSignRequestFileVm file, string filePath)
         {
             if (NeedSkip(file.FileOperations))

@@ -109,30 +109,8 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.Directions.Fss.ElnCalculati
 
         protected static string CreateSecurityTemplate(string fssRegNum, string elnNum, string actor)
         {
-            return @"<wsse:Security soapenv:actor=""http://eln.fss.ru/actor/" + actor + @"/" + fssRegNum +
-                   @"/" + elnNum + @""">
-        <wsse:BinarySecurityToken
-            EncodingType=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-soap-message-security-1.0#Base64Binary""
-            ValueType=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-x509-token-profile-1.0#X509v3""
-            wsu:Id=""http://eln.fss.ru/actor/" + actor + @"/" + fssRegNum + @"/" + elnNum +
-                   @""" />
-        <ds:Signature>
-            <ds:SignedInfo>
-                <ds:CanonicalizationMethod Algorithm=""http://www.w3.org/2001/10/xml-exc-c14n#"" />
-                <ds:SignatureMethod Algorithm=""urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34102012-gostr34112012-256"" />
-                <ds:Reference URI=""#ELN_" + elnNum + @""">
-                    <ds:Transforms>
-                        <ds:Transform Algorithm=""http://www.w3.org/2000/09/xmldsig#enveloped-signature"" />
-                        <ds:Transform Algorithm=""http://www.w3.org/2001/10/xml-exc-c14n#"" />
-                    </ds:Transforms>
-                    <ds:DigestMethod Algorithm=""urn:ietf:params:xml:ns:cpxmlsec:algorithms:gostr34112012-256"" />
-                    <ds:DigestValue />
-                </ds:Reference>
-            </ds:SignedInfo>
-            <ds:SignatureValue />
-            <ds:KeyInfo />
-        </ds:Signature>
-    </wsse:Security>";
+            return FssSoapEnvelope.SecurityTemplate("http://eln.fss.ru/actor/" + actor + "/" + fssRegNum + "/" + elnNum,
+                "ELN_" + elnNum);
         }
     }
 }
