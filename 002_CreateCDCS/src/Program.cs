@@ -208,8 +208,8 @@ namespace CreateCDCS
 					g_bEject = true;
 				else if (args[i] == "-info")
 					g_bInfo = true;
-				else if (args[i].StartsWith("-r:") && args[i].Length >= 4)
-					g_nRecorderLetter = args[i][3];
+				else if ((args[i].StartsWith("-r:") && args[i].Length >= 4) || (args[i].StartsWith("-recorder:") && args[i].Length >= 11))
+					g_nRecorderLetter = args[i][args[i].IndexOf(':') + 1];
 				else if ((args[i].StartsWith("-s:") && args[i].Length >= 4) || (args[i].StartsWith("-speed:") && args[i].Length >= 8))
 					g_Speed = Convert.ToInt32(args[i].Substring(args[i].IndexOf(':') + 1));
 				else if ((args[i].StartsWith("-l:") && args[i].Length >= 4) || (args[i].StartsWith("-label:") && args[i].Length >= 8))
@@ -262,8 +262,8 @@ namespace CreateCDCS
 			MsftDiscRecorder2 rec = null;
 
 			// With no -r: option the first recorder found fixes the letter and the loop stops
-			// there; with -r: it stops on the matching drive, otherwise rec ends as the last
-			// recorder enumerated.
+			// there; with -r: it stops on the drive of that letter, upper or lower case, and rec
+			// is null when no drive has it.
 			foreach (string dev in master)
 			{
 				rec = new MsftDiscRecorder2Class();
@@ -272,13 +272,12 @@ namespace CreateCDCS
 				char nLetter = GetRecorderDriveLetter(rec);
 				if (g_nRecorderLetter == '\0')
 					g_nRecorderLetter = nLetter;
-				if (nLetter == g_nRecorderLetter)
+				if (Char.ToUpperInvariant(nLetter) == Char.ToUpperInvariant(g_nRecorderLetter))
 					break;
+				rec = null;
 			}
 
-			// Only a missing letter is caught here; a -r: letter that matched no drive still
-			// proceeds with the last recorder.
-			if (g_nRecorderLetter == '\0')
+			if (rec == null || g_nRecorderLetter == '\0')
 			{
 				Console.WriteLine("No recorders found. Quitting.");
 				return 1;
@@ -648,7 +647,7 @@ namespace CreateCDCS
 						}
 					}
 					// Prints the item description only when the burn moves into a different item.
-					if (LastItem == null || (item != null && item.FirstBlock != LastItem.FirstBlock))
+					if (item != null && (LastItem == null || item.FirstBlock != LastItem.FirstBlock))
 					{
 						Console.WriteLine();
 						Console.WriteLine(item.Description);

@@ -21,7 +21,26 @@ namespace IMAPI2FS
 		private readonly SortedDictionary<string, byte[]> items = new SortedDictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
 		public FsiFileSystems FileSystemsToCreate { get; set; } = FsiFileSystems.FsiFileSystemISO9660 | FsiFileSystems.FsiFileSystemJoliet;
-		public string VolumeName { get; set; } = "";
+		private string volumeName = "";
+
+		/// <summary>A name that DiscUtils can't write is refused when it is set, as IMAPI2FS does.</summary>
+		public string VolumeName
+		{
+			get { return volumeName; }
+			set
+			{
+				try
+				{
+					new CDBuilder().VolumeIdentifier = value;
+				}
+				catch (ArgumentException)
+				{
+					throw new COMException("The volume name is too long or holds characters a volume name can't have", Hr.InvalidVolumeName);
+				}
+				volumeName = value;
+			}
+		}
+
 		public IBootOptions BootImageOptions { get; set; }
 		public object[] MultisessionInterfaces { get; set; }
 		public IFsiDirectoryItem Root => new DirectoryItem(this);

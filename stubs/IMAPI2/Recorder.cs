@@ -24,7 +24,10 @@ using STATSTG = System.Runtime.InteropServices.ComTypes.STATSTG;
 
 namespace IMAPI2
 {
-	/// <summary>The HRESULTs of this stand-in: NoMedia is the one CreateCD checks, the others are its own.</summary>
+	/// <summary>
+	/// The HRESULTs of this stand-in: NoMedia is the one CreateCD checks, InvalidVolumeName is
+	/// IMAPI2FS's IMAPI_E_INVALID_VOLUME_NAME, the others are its own.
+	/// </summary>
 	static class Hr
 	{
 		public const int NoMedia = unchecked((int)0xC0AA0202);
@@ -34,6 +37,7 @@ namespace IMAPI2
 		public const int MediaFull = unchecked((int)0xC0AA0213);
 		public const int NotFound = unchecked((int)0xC0AA0214);
 		public const int NoConnection = unchecked((int)0x80040200);
+		public const int InvalidVolumeName = unchecked((int)0xC0AAB104);
 	}
 
 	/// <summary>Helpers for streams and sectors, shared by the format and image objects.</summary>

@@ -136,6 +136,8 @@ namespace CreateCD.Tests
 			foreach (string text in new[] { "Adding: one.txt 100%", "Adding: two.bin 100%", "Adding: three.txt 100%",
 					"WRITING DATA", "FINALIZATION", "COMPLETED", "100% done" })
 				Assert.Contains(text, run.Output);
+			// The first events lie in no progress item, and still print their heading and percentage.
+			Assert.Matches("VALIDATING MEDIA\n.*% done", run.Output);
 			Assert.Matches("(?s)WRITING DATA\n.* [1-9][0-9]?% done.*FINALIZATION", run.Output);
 			var disc = ReadDisc(e);
 			Assert.Equal(new[] { "\\folder\\", "\\folder\\empty\\", "\\folder\\three.txt", "\\one.txt", "\\two.bin" }, disc.Entries);
@@ -205,15 +207,20 @@ namespace CreateCD.Tests
 		public void RecorderOptionPicksThatRecorder()
 		{
 			string e = Recorder("E"), f = Recorder("F");
-			Assert.Equal(0, Run("", "-r:F", "one.txt").Code);
-			Assert.Equal(new[] { "\\one.txt" }, ReadDisc(f).Entries);
-			Assert.Equal(0, new FileInfo(Path.Combine(e, "disc.iso")).Length);
+			Assert.Equal(0, Run("", "-r:e", "one.txt").Code);
+			Assert.Equal(new[] { "\\one.txt" }, ReadDisc(e).Entries);
+			Assert.Equal(0, new FileInfo(Path.Combine(f, "disc.iso")).Length);
+			Assert.Equal(0, Run("", "-recorder:F", "two.bin").Code);
+			Assert.Equal(new[] { "\\two.bin" }, ReadDisc(f).Entries);
+			var run = Run("", "-r:Z", "one.txt");
+			Assert.Equal(1, run.Code);
+			Assert.Contains("No recorders found. Quitting.", run.Output);
 		}
 
 		[Fact]
 		public void ErrorPaths()
 		{
-			var run = Run("", "one.txt");
+			var run = Run("", "-r:E", "one.txt");
 			Assert.Equal(1, run.Code);
 			Assert.Contains("No recorders found. Quitting.", run.Output);
 			Recorder("E", state: null);
@@ -223,8 +230,11 @@ namespace CreateCD.Tests
 			run = Run("", "one.txt");
 			Assert.Contains("Media is not present", run.Output);
 			Assert.Equal(255, run.Code);
-			// A failed write prints the recorder's error and exits with the HRESULT (its low byte here).
+			// A refused label or a failed write prints IMAPI's error and exits with the HRESULT (its low byte here).
 			Recorder("F", capacity: 20);
+			run = Run("", "-r:F", "-l:" + new string('L', 40), "one.txt");
+			Assert.Contains("The volume name is too long or holds characters a volume name can't have\nQuitting.", run.Output);
+			Assert.Equal(0x04, run.Code);
 			run = Run("", "-r:F", "two.bin");
 			Assert.Contains("The image does not fit on the media\nQuitting.", run.Output);
 			Assert.Equal(0x13, run.Code);
