@@ -27,7 +27,9 @@ namespace CreateCDCS
 		public static IMAPI2FS.IStream CreateStreamOnFile(string filePath)
 		{
 			IMAPI2FS.IStream retVal;
-			SHCreateStreamOnFile(filePath, 0, out retVal);
+			int hr = SHCreateStreamOnFile(filePath, 0, out retVal);
+			if (hr != 0)
+				throw new COMException("Unable to open " + filePath, hr);
 			return retVal;
 		}
 	}

@@ -283,9 +283,9 @@ namespace CreateCDCS
 				return 1;
 			}
 
-			RegistryKey key =
-				Registry.CurrentUser.CreateSubKey(@"Software\Northwind Tools\CreateCD");
-			key.SetValue("BurnerDriveLetter", g_nRecorderLetter.ToString());
+			using (RegistryKey key =
+				Registry.CurrentUser.CreateSubKey(@"Software\Northwind Tools\CreateCD"))
+				key.SetValue("BurnerDriveLetter", g_nRecorderLetter.ToString());
 
 			// execute the erase-only operation
 			if (g_bFullErase)
@@ -330,7 +330,8 @@ namespace CreateCDCS
 
 			if (g_bErase)
 			{
-				EraseDisc(rec, g_bFullErase);
+				if (EraseDisc(rec, g_bFullErase) != 0)
+					return 1;
 			}
 
 			if (allFiles.Count == 0)
@@ -399,7 +400,8 @@ namespace CreateCDCS
 					string question = "Media needs to be erased. Proceed? (y/n)";
 					if (!AskQuestion(question))
 						return 0;
-					EraseDisc(rec, false);
+					if (EraseDisc(rec, false) != 0)
+						return 1;
 				}
 			}
 
@@ -618,9 +620,9 @@ namespace CreateCDCS
 			{
 				if (g_bNotify)
 				{
-					// Handle -1 broadcasts to all top-level windows; lParam is the percent, for
-					// example 45 s elapsed and 135 s remaining gives 25.
-					SendMessage((IntPtr)(-1), umsgProgress, 0, (args.ElapsedTime * 100) / (args.ElapsedTime + args.RemainingTime));
+					// HWND_BROADCAST (0xFFFF) sends to all top-level windows; lParam is the percent,
+					// for example 45 s elapsed and 135 s remaining gives 25.
+					SendMessage((IntPtr)0xFFFF, umsgProgress, 0, (args.ElapsedTime * 100) / (args.ElapsedTime + args.RemainingTime));
 				}
 
 				if (g_bVerbose)
@@ -629,7 +631,7 @@ namespace CreateCDCS
 					ProgressItem item = null;
 					try
 					{
-						((IProgressItems)result.ProgressItems).ProgressItemFromBlock((uint)(args.LastWrittenLba - args.StartLba));
+						item = ((IProgressItems)result.ProgressItems).ProgressItemFromBlock((uint)(args.LastWrittenLba - args.StartLba));
 					}
 					catch
 					{
@@ -637,10 +639,10 @@ namespace CreateCDCS
 
 					foreach (ProgressItem it in result.ProgressItems)
 					{
-						// The first block is excluded, so a write that ends exactly on an item's
-						// first block is matched to no item.
-						if (args.LastWrittenLba > it.FirstBlock &&
-								args.LastWrittenLba <= it.LastBlock)
+						// Blocks are counted from the session start, as in the lookup above; this
+						// fallback excludes an item's first block, which the lookup matches.
+						if (args.LastWrittenLba - args.StartLba > it.FirstBlock &&
+								args.LastWrittenLba - args.StartLba <= it.LastBlock)
 						{
 							item = it;
 							break;
