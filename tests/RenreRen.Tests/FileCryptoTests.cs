@@ -282,7 +282,8 @@ namespace RenreRen.Tests
             File.WriteAllText(Path.Combine(api, "index"), JsonConvert.SerializeObject(new[]
                 { new { Skid = Skid(listed), StoreName = StoreName.AddressBook, CertData = Convert.ToBase64String(listed.RawData) } }));
             var id = Guid.NewGuid();
-            var file = FileVm(SignFormat.XmlDSignRpn, FileOperation.Sign | FileOperation.Encrypt, Host("report.xml", _xml), id);
+            // A local file: the recipients still come from the update server.
+            var file = FileVm(SignFormat.XmlDSignRpn, FileOperation.Sign | FileOperation.Encrypt, new Uri(WriteTemp(_xml)).AbsoluteUri, id);
             file.ReceiverSubjectKeyIds = new[] { Skid(_receiver) }.ToList();
 
             var uploaded = Succeed(Skid(_user), file);
@@ -307,7 +308,7 @@ namespace RenreRen.Tests
             var info = new JObject { ["FssRegNum"] = RegNum, ["AbonentId"] = Guid.NewGuid(), ["LnNum"] = "910000000001", ["Snils"] = "11223344595",
                 ["RequestId"] = "42", ["Software"] = "RenreRen", ["SoftwareVersion"] = "87" };
             var payload = format == SignFormat.XmlDSignFssSedo
-                ? Encoding.UTF8.GetBytes(new FssElnRequestSoapXmlGeneratorV2(info.ToObject<FssElnRequestInfo>()).Generate(null, null))
+                ? Encoding.UTF8.GetBytes("<!-- ЭЛН -->" + new FssElnRequestSoapXmlGeneratorV2(info.ToObject<FssElnRequestInfo>()).Generate(null, null))
                 : format == SignFormat.XmlDSignFssElnCalculation
                     ? Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"UTF-8\"?><ROWSET xmlns=\"http://www.fss.ru/integration/types/eln/ins/v01\">" +
                                              "<ROW><lnCode>910000000001</lnCode></ROW><ROW><lnCode>910000000002</lnCode></ROW></ROWSET>")

@@ -105,7 +105,7 @@ namespace RenreRen.Tests
         }
 
         [Fact]
-        public void FailingRequestNamingSubjectKeyId_StillGetsItsReply()
+        public void FailingRequests_NamingSubjectKeyIdOrWithNullOrNonJsonData_StillGetTheirReplies()
         {
             var reply = ServiceFixture.WebReport(MessageCode.GetDataSignature,
                 new { Base64Data = Convert.ToBase64String(new byte[] { 1 }), SubjectKeyId = "00FF00FF" }, "m3");
@@ -113,6 +113,9 @@ namespace RenreRen.Tests
             Assert.False((bool)reply["Success"]);
             Assert.False(string.IsNullOrEmpty((string)reply["Message"]));
             Assert.Equal("m3", (string)reply["MessageId"]);
+            // Data that is the JSON null or no JSON at all fails in the handler and still gets its reply.
+            foreach (var data in new[] { "null", "not json" })
+                Assert.False((bool)ServiceFixture.WebReport(MessageCode.GetDataSignature, data)["Success"]);
         }
 
         [Fact]

@@ -19,12 +19,14 @@ namespace RenreRen.Common
                 var registryRoot = Registry.CurrentUser;
                 // Opened writable so the flag can be reset. A missing key gives null, and the
                 // whole step becomes a no-op.
-                var regKey = registryRoot.OpenSubKey("Software\\Wow6432Node\\RenreRen", true);
-                if (regKey?.GetValue("NeedReboot")?.ToString() == "1")
+                using (var regKey = registryRoot.OpenSubKey("Software\\Wow6432Node\\RenreRen", true))
                 {
-                    regKey.SetValue("NeedReboot", "0");
-                    _logger.Info("обязательный перезапуск плагина после установки");
-                    System.Windows.Forms.Application.Restart();
+                    if (regKey?.GetValue("NeedReboot")?.ToString() == "1")
+                    {
+                        regKey.SetValue("NeedReboot", "0");
+                        _logger.Info("обязательный перезапуск плагина после установки");
+                        System.Windows.Forms.Application.Restart();
+                    }
                 }
             }
             catch (Exception ex)

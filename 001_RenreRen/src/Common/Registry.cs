@@ -159,7 +159,7 @@ namespace RenreRen.Common
             int regkey = 0;
             try
             {
-                uint num = RegOpenKeyEx(RegistryConst.HKEY_LOCAL_MACHINE, inKeyName, 0, 1 | (int) in32or64key, out regkey);
+                uint num = RegOpenKeyEx(inHive, inKeyName, 0, 1 | (int) in32or64key, out regkey);
                 if (num != 0u)
                 {
                     return null;

@@ -60,8 +60,8 @@ namespace RenreRen.Common
         {
             var content = File.ReadAllText(pemFilePath);
 
-            // \D+ matches digit-free labels, such as "-----BEGIN CERTIFICATE-----".
-            var beginEndRegex = new Regex("-+(BEGIN|END) \\D+-+");
+            // [^-]+ matches any label, such as "-----BEGIN CERTIFICATE-----" or "-----BEGIN PKCS7-----".
+            var beginEndRegex = new Regex("-+(BEGIN|END) [^-]+-+");
 
             if (beginEndRegex.IsMatch(content))
             {

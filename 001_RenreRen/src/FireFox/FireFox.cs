@@ -101,6 +101,7 @@ namespace RenreRen.FireFox
         /// </summary>
         public static bool SetupAutoConfigFiles()
         {
+            var installed = true;
             try
             {
                 var installationDirs = GetInstallationDirs();
@@ -116,14 +117,13 @@ namespace RenreRen.FireFox
                     installationDirs.Add(appDataInstallDir);
                 }
 
-                // The result of SetupAutoConfigFilesInternal is not checked. True therefore means
-                // only that every directory existed or could be created.
+                // Every directory is set up; true only when each of them succeeded.
                 foreach (var installDir in installationDirs)
                 {
                     if (Directory.Exists(installDir) == false)
                         Directory.CreateDirectory(installDir);
 
-                    SetupAutoConfigFilesInternal(installDir);
+                    installed &= SetupAutoConfigFilesInternal(installDir);
                 }
             }
             catch
@@ -131,7 +131,7 @@ namespace RenreRen.FireFox
                 return false;
             }
 
-            return true;
+            return installed;
         }
 
         /// <summary>

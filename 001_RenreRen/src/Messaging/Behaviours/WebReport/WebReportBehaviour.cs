@@ -156,8 +156,16 @@ namespace RenreRen.Messaging.Behaviours.WebReport
             if (message?.Data != null)
             {
                 var anonymousDataType = new { SubjectKeyId = string.Empty };
-                var dataObject = JsonConvert.DeserializeAnonymousType(message.Data, anonymousDataType);
-                if (!String.IsNullOrEmpty(dataObject.SubjectKeyId))
+                var dataObject = anonymousDataType;
+                try
+                {
+                    // Data that is no JSON object, or the JSON null, names no SubjectKeyId.
+                    dataObject = JsonConvert.DeserializeAnonymousType(message.Data, anonymousDataType);
+                }
+                catch (JsonException)
+                {
+                }
+                if (!String.IsNullOrEmpty(dataObject?.SubjectKeyId))
                 {
                     var embeddedLicenseInfo = EmbeddedLicenseHelper.GetEmbeddedLicenseInfo(dataObject.SubjectKeyId);
                     builder.Property("FirewallState", JsonConvert.SerializeObject(FirewallHelper.GetFirewallState()));

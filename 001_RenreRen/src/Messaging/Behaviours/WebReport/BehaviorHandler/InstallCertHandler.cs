@@ -42,8 +42,12 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
 
                 foreach (var recepientGuid in recepientData.Guids) {
                     var tempFilePath = Utils.GetNewTempFilePath();
-                    HttpClient.HttpClient.DownloadFile($"{recepientData.RequestUrl}{recepientGuid}", tempFilePath);
-                    CryptoEngine.SetCertToStore(tempFilePath, TCL_Store.ADDRESSBOOK_STORE);
+                    try {
+                        HttpClient.HttpClient.DownloadFile($"{recepientData.RequestUrl}{recepientGuid}", tempFilePath);
+                        CryptoEngine.SetCertToStore(tempFilePath, TCL_Store.ADDRESSBOOK_STORE);
+                    } finally {
+                        Utils.TryDeleteFile(tempFilePath);
+                    }
 
                     _logger.Info().Message($"Сертификат получателя {recepientGuid} успешно установлен")
                         .Property("TraceId", message.TraceId).Property("MessageId", message.MessageId).Property("UserId", message.UserId).Property("Origin", origin)

@@ -11,8 +11,7 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
         private readonly bool _isDetached;
 
         /// <summary>
-        /// A detached signature needs a result file id. Only Guid.Empty is rejected here; a null
-        /// resultFileId passes this check.
+        /// A detached signature needs a result file id; null and Guid.Empty are rejected.
         /// </summary>
         public FileSigner(ICryptoEngine cryptoEngine, LocalSignRequestSignVm localSignRequestSign, Guid? resultFileId) : base(resultFileId)
         {
@@ -20,7 +19,7 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
             _subjectKeyId = localSignRequestSign.SubjectKeyId;
             _isDetached = localSignRequestSign.IsDetached;
 
-            if (_isDetached && resultFileId == Guid.Empty)
+            if (_isDetached && (resultFileId ?? Guid.Empty) == Guid.Empty)
             {
                 throw new ArgumentNullException(nameof(localSignRequestSign), "Не указан идентификатор файла для открепленной подписи.");
             }

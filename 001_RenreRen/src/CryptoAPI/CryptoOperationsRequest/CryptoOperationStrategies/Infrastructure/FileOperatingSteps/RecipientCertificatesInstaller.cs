@@ -55,8 +55,9 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
             var recipientType = GetRecipientTypeFrom(_signFormat);
             if (recipientType != RecipientType.Unknown && Uri.IsWellFormedUriString(file.FileUrl, UriKind.Absolute))
             {
-                var fileUri = new Uri(file.FileUrl);
-                var certificateSource = $"{fileUri.Scheme}://{fileUri.Host}:{fileUri.Port}";
+                // Recipient certificates come from the update server, not from the host that the
+                // file's URL names.
+                var certificateSource = WebSocketSettings.Default.UpdateServer;
                 InstallAdditionalRecipientCertificates(certificateSource, recipientType);
             }
 

@@ -17,9 +17,8 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.Directions.Fss.Helpers
         /// <returns>Содержимое документа без объявления.</returns>
         public static string GetContent(XmlDocument sourceDocument)
         {
-            // Takes the first child that is not the declaration, which may be a comment or
-            // processing instruction rather than the root element.
-            if (sourceDocument.ChildNodes.Cast<XmlNode>().FirstOrDefault(x => !(x is XmlDeclaration)) is XmlNode xmlNode)
+            // The root element, so comments or processing instructions before it are left out.
+            if (sourceDocument.DocumentElement is XmlNode xmlNode)
             {
                 return xmlNode.OuterXml;
             }
