@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Xml;
 
 namespace RenreRen.CryptoAPI.CryptoOperationsRequest.Directions.Fss.Helpers
