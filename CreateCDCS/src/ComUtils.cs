@@ -13,7 +13,7 @@ namespace CreateCDCS
 		[DllImport("shlwapi", SetLastError = false, ExactSpelling = true,
 			CharSet = CharSet.Unicode)]
 		private static extern int SHCreateStreamOnFile(
-			[MarshalAs(UnmanagedType.LPWStr)] string pszFile, int grfMode,
+			[MarshalAs(UnmanagedType.LPWStr)] string pszFile, STGM grfMode,
 			[MarshalAs(UnmanagedType.Interface)] out IMAPI2FS.IStream ppstm);
 
 		public static T ConvertTo<T>(object from)
@@ -27,7 +27,7 @@ namespace CreateCDCS
 		public static IMAPI2FS.IStream CreateStreamOnFile(string filePath)
 		{
 			IMAPI2FS.IStream retVal;
-			int hr = SHCreateStreamOnFile(filePath, 0, out retVal);
+			int hr = SHCreateStreamOnFile(filePath, STGM.READ, out retVal);
 			if (hr != 0)
 				throw new COMException("Unable to open " + filePath, hr);
 			return retVal;

@@ -631,7 +631,7 @@ namespace CreateCDCS
 					ProgressItem item = null;
 					try
 					{
-						item = ((IProgressItems)result.ProgressItems).ProgressItemFromBlock((uint)(args.LastWrittenLba - args.StartLba));
+						item = result.ProgressItems.ProgressItemFromBlock((uint)(args.LastWrittenLba - args.StartLba));
 					}
 					catch
 					{
