@@ -15,7 +15,7 @@ namespace RenreRen.Tests
     public class WebReportTests
     {
         private static readonly X509Certificate2 ShippedRoot =
-            new X509Certificate2(System.IO.Path.Combine(ServiceFixture.RepoRoot, "001_RenreRen", "SslCert", "ca.cer"));
+            new X509Certificate2(System.IO.Path.Combine(ServiceFixture.RepoRoot, "RenreRen", "SslCert", "ca.cer"));
 
         /// <summary>
         /// Trusts exactly the root the program ships, so the handshake proves the shipped chain.
