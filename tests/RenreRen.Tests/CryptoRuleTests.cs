@@ -57,7 +57,7 @@ namespace RenreRen.Tests
         [InlineData("1.2.840.113549.1.9.1", "Email")]
         public void FriendlyInfo_TakesEachSubjectFieldFromItsOid(string oid, string property)
         {
-            var info = CryptoEngine.GetFriednlyInfo(new CertificateInfo
+            var info = CryptoEngine.GetFriendlyInfo(new CertificateInfo
             {
                 SubjectNameDecoded = new[] { TestPki.Rdn("2.5.4.99", "other"), TestPki.Rdn(oid, "value") },
                 IssuerNameDecoded = new[] { TestPki.Rdn(oid, "issuer") },

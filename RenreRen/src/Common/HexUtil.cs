@@ -16,14 +16,14 @@ namespace RenreRen.Common
                 throw new ArgumentException(String.Format(System.Globalization.CultureInfo.InvariantCulture,
                     "The binary key cannot have an odd number of digits: {0}", hexString));
 
-            byte[] num = new byte[hexString.Length / 2];
-            for (int index = 0; index < num.Length; ++index)
+            byte[] bytes = new byte[hexString.Length / 2];
+            for (int index = 0; index < bytes.Length; ++index)
             {
                 string s = hexString.Substring(index * 2, 2);
-                num[index] = Byte.Parse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                bytes[index] = Byte.Parse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
             }
 
-            return num;
+            return bytes;
         }
     }
 }

@@ -82,19 +82,19 @@ namespace RenreRen.Common
         /// </summary>
         public static String[] GetKeyNames(UIntPtr inHive, String inKeyName, RegistryUtility.RegSAM in32or64key)
         {
-            long num = 0;
+            long status = 0;
             string[] result = null;
             int regkey = 0;
             try
             {
                 // 131097 is the Read mask, which already includes QueryValue (1). The view flag
                 // selects the 32-bit or 64-bit registry.
-                num = RegistryUtility.RegOpenKeyEx(inHive, inKeyName, 0, 1 | (int) in32or64key | 131097, out regkey);
-                if (RegistryConst.ERROR_SUCCESS == num)
+                status = RegistryUtility.RegOpenKeyEx(inHive, inKeyName, 0, 1 | (int) in32or64key | 131097, out regkey);
+                if (RegistryConst.ERROR_SUCCESS == status)
                 {
                     uint subKeyCount, valueCount;
 
-                    num = RegQueryInfoKey(regkey,
+                    status = RegQueryInfoKey(regkey,
                         null,
                         System.IntPtr.Zero,
                         System.IntPtr.Zero,
@@ -107,7 +107,7 @@ namespace RenreRen.Common
                         System.IntPtr.Zero,
                         System.IntPtr.Zero);
 
-                    if (RegistryConst.ERROR_SUCCESS == num && subKeyCount > 0)
+                    if (RegistryConst.ERROR_SUCCESS == status && subKeyCount > 0)
                     {
                         result = new string[subKeyCount];
                         StringBuilder keyName = new StringBuilder();
@@ -119,7 +119,7 @@ namespace RenreRen.Common
                             Int64 ftLastWrite;
                             UInt32 keyLength = 1024;
 
-                            num = RegEnumKeyEx(regkey,
+                            status = RegEnumKeyEx(regkey,
                                 i,
                                 keyName,
                                 ref keyLength,
@@ -130,7 +130,7 @@ namespace RenreRen.Common
 
                             // i only advances on success, so any error ends the loop with the
                             // entries read so far.
-                            if (RegistryConst.ERROR_SUCCESS != num)
+                            if (RegistryConst.ERROR_SUCCESS != status)
                                 break;
 
                             result[i++] = keyName.ToString();
@@ -143,7 +143,7 @@ namespace RenreRen.Common
                 // The key is closed only if it was actually opened.
                 if (0 != regkey)
                 {
-                    num = RegistryUtility.RegCloseKey(regkey);
+                    status = RegistryUtility.RegCloseKey(regkey);
                 }
             }
 
@@ -159,16 +159,16 @@ namespace RenreRen.Common
             int regkey = 0;
             try
             {
-                uint num = RegOpenKeyEx(inHive, inKeyName, 0, 1 | (int) in32or64key, out regkey);
-                if (num != 0u)
+                uint status = RegOpenKeyEx(inHive, inKeyName, 0, 1 | (int) in32or64key, out regkey);
+                if (status != 0u)
                 {
                     return null;
                 }
 
-                uint num2 = 0;
-                uint num3 = 1024;
+                uint valueType = 0;
+                uint dataSize = 1024;
                 StringBuilder stringBuilder = new StringBuilder(1024);
-                RegistryUtility.RegQueryValueEx(regkey, inPropertyName, 0, ref num2, stringBuilder, ref num3);
+                RegistryUtility.RegQueryValueEx(regkey, inPropertyName, 0, ref valueType, stringBuilder, ref dataSize);
                 return stringBuilder.ToString();
             }
             finally

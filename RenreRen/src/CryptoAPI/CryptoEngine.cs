@@ -171,7 +171,7 @@ namespace RenreRen.CryptoAPI
         /// <summary>
         /// Поля сертификата для показа пользователю: атрибуты имени субъекта и ИНН издателя.
         /// </summary>
-        public static CertificateFriendlyInfo GetFriednlyInfo(CertificateInfo certificate)
+        public static CertificateFriendlyInfo GetFriendlyInfo(CertificateInfo certificate)
         {
             string Subject(string oid) => certificate.SubjectNameDecoded?.FirstOrDefault(a => a.Oid == oid)?.Value;
             string Issuer(string oid) => certificate.IssuerNameDecoded?.FirstOrDefault(a => a.Oid == oid)?.Value;

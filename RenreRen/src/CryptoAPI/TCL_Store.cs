@@ -22,7 +22,7 @@ namespace RenreRen.CryptoAPI
         /// <summary>
         /// Сопоставляет хранилище .NET хранилищу плагина.
         /// </summary>
-        public static TCL_Store GetActlStore(StoreName storeName)
+        public static TCL_Store GetAtclStore(StoreName storeName)
         {
             switch (storeName)
             {

@@ -61,7 +61,7 @@ public class FssSoapXmlEncrypter : IFssSoapEncrypter
     {
         // Single() throws unless exactly one receiver key id is given; encryption is for one
         // recipient certificate only.
-        var fnsEncryptCertSkid = file.ReceiverSubjectKeyIds.Single();
+        var recipientSkid = file.ReceiverSubjectKeyIds.Single();
     
         // The whole source document is serialized and encrypted as UTF-8 text, so the receiver
         // decrypts back to the full original envelope.
@@ -69,7 +69,7 @@ public class FssSoapXmlEncrypter : IFssSoapEncrypter
         var contentBytes = System.Text.Encoding.UTF8.GetBytes(xmlContent);
         // The receiver certificate is looked up in the AddressBook store, while the sender's own
         // one comes from My.
-        var encryptedInfo = _cryptoEngine.EncryptData(contentBytes, fnsEncryptCertSkid,_subjectKeyId, StoreName.AddressBook);
+        var encryptedInfo = _cryptoEngine.EncryptData(contentBytes, recipientSkid,_subjectKeyId, StoreName.AddressBook);
         
         var soapXml = new XmlDocument();
         soapXml.LoadXml(SoapEncryptTemplate);
@@ -81,9 +81,9 @@ public class FssSoapXmlEncrypter : IFssSoapEncrypter
         
         // Header content is copied as raw inner XML so the signed security headers travel
         // unencrypted; the source document must have a SOAP header or this throws.
-        var tempSoapEncryptHeader = soapXmlDocument.SelectSingleNode("soapenv:Envelope/soapenv:Header", nsManager);
+        var sourceSoapHeader = soapXmlDocument.SelectSingleNode("soapenv:Envelope/soapenv:Header", nsManager);
         var soapEncryptHeader = soapXml.SelectSingleNode("soapenv:Envelope/soapenv:Header", nsManager);
-        soapEncryptHeader.InnerXml = tempSoapEncryptHeader.InnerXml;
+        soapEncryptHeader.InnerXml = sourceSoapHeader.InnerXml;
         
         // This slot is filled with the sender's own certificate, not the recipient's.
         var soapEncryptCertificate = soapXml.SelectSingleNode("//ds:X509Certificate", nsManager);

@@ -10,11 +10,11 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
 		public override WebReportResponse Handle(string origin, WebReportMessage message)
 		{
 			var parameter = JsonConvert.DeserializeObject<CheckContainerParams>(message.Data);
-			var ret = CryptoEngine.IsExistingContainer(parameter.Skid);
+			var containerExists = CryptoEngine.IsExistingContainer(parameter.Skid);
 			return new WebReportResponse
 			{
 				Success = true,
-				Data = ret
+				Data = containerExists
 			};
 		}
 

@@ -13,7 +13,7 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
         {
             var requestData = JsonConvert.DeserializeObject<WebReportCertRequestData>(message.Data);
             var certRequestData = requestData.CertRequestData;
-            var resposeData = new WebReportCertRequestResponseVm {
+            var responseData = new WebReportCertRequestResponseVm {
                 MessageGuid = Guid.Parse(message.MessageId),
             };
             try {
@@ -26,17 +26,17 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
                 var certRequestBody = CryptoEngine
                         .CreateContainerAndQualifiedCertRequest(certRequestData, containerName, requestFilePath); //Создание закрытого ключа и файла запроса на фиксированном контейнере
 
-                resposeData.CertRequest = Encoding.UTF8.GetString(certRequestBody);
-                resposeData.Skid = requestData.CertRequestData.ComputeSKID ? CryptoEngine.GetSubjectKeyIdFromRequestFile(requestFilePath) : null;
+                responseData.CertRequest = Encoding.UTF8.GetString(certRequestBody);
+                responseData.Skid = requestData.CertRequestData.ComputeSKID ? CryptoEngine.GetSubjectKeyIdFromRequestFile(requestFilePath) : null;
 
-                HttpClient.HttpClient.UploadJsonData(requestData.ResultUrl, resposeData, message.TraceId);
+                HttpClient.HttpClient.UploadJsonData(requestData.ResultUrl, responseData, message.TraceId);
 
                 return new WebReportResponse { Success = true, Data = new {Code = 0}};
             }
             catch (Exception e) {
                 
-                resposeData.Error = e.Message;
-                HttpClient.HttpClient.UploadJsonData(requestData.ResultUrl, resposeData, message.TraceId);
+                responseData.Error = e.Message;
+                HttpClient.HttpClient.UploadJsonData(requestData.ResultUrl, responseData, message.TraceId);
 
                 return new WebReportResponse { Success = false, Message = e.Message, Data = new { Code = -1, msg = e.Message } };
             }

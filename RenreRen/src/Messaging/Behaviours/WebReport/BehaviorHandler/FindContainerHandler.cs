@@ -14,12 +14,12 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
 			var parameter = JsonConvert.DeserializeObject<FindContainerRequest>(message.Data);
 			try
 			{
-				var cp = CryptoBehaviourFactory.GetBehaviour(parameter.ProviderType);
-				var containerName = cp.GetContainerName(parameter.ContainerName);
-				var ret = CryptoEngine.FindContainer(containerName, parameter.ProviderType);
+				var cryptoBehaviour = CryptoBehaviourFactory.GetBehaviour(parameter.ProviderType);
+				var containerName = cryptoBehaviour.GetContainerName(parameter.ContainerName);
+				var containerExists = CryptoEngine.FindContainer(containerName, parameter.ProviderType);
 				var response = new FindContainerResponse
 				{
-					ContainerExists = ret,
+					ContainerExists = containerExists,
 					ContainerPath = parameter.ProviderType == 77 ? containerName : string.Empty
 				};
 				return new WebReportResponse

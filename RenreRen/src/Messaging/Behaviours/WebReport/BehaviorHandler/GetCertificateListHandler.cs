@@ -26,7 +26,7 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
 			{
 				try
 				{
-					var friendlyCertificateInfo = CryptoEngine.GetFriednlyInfo(certificate);
+					var friendlyCertificateInfo = CryptoEngine.GetFriendlyInfo(certificate);
 					if (!friendlyCertificateInfo.Inn.IsNullOrEmpty() || !friendlyCertificateInfo.InnLe.IsNullOrEmpty())
 					{
 						friendlyCertificates.Add(friendlyCertificateInfo);

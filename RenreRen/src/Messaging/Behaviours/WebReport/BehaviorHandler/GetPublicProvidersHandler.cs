@@ -7,13 +7,13 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
 	{
 		public override WebReportResponse Handle(string origin, WebReportMessage message)
 		{
-			var publishProviderTypes = new[] { CryptoProvider.VipNet, CryptoProvider.CryptoPro };
+			var publicProviderTypes = new[] { CryptoProvider.VipNet, CryptoProvider.CryptoPro };
 			var allProviders = CryptoEngine.GetProvidersEx();
 
 			return new WebReportResponse
 			{
 				Success = true,
-				Data = allProviders.Where(c => publishProviderTypes.Cast<int>().Contains((int)c.ProviderCode))
+				Data = allProviders.Where(c => publicProviderTypes.Cast<int>().Contains((int)c.ProviderCode))
 			};
 		}
 	}

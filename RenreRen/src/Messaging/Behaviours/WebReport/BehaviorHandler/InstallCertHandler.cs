@@ -31,25 +31,25 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
             }
 
             try {
-                var recepientData = request.RecipientsData;
+                var recipientData = request.RecipientsData;
 
-                if (recepientData.Guids == null) {
+                if (recipientData.Guids == null) {
                     _logger.Warn().Message("Отсутствует список сертификатов получателей")
                         .Property("TraceId", message.TraceId).Property("MessageId", message.MessageId)
                         .Write();
                     return new WebReportResponse { Success = true, Data = new {Code = 0}};
                 }
 
-                foreach (var recepientGuid in recepientData.Guids) {
+                foreach (var recipientGuid in recipientData.Guids) {
                     var tempFilePath = Utils.GetNewTempFilePath();
                     try {
-                        HttpClient.HttpClient.DownloadFile($"{recepientData.RequestUrl}{recepientGuid}", tempFilePath);
+                        HttpClient.HttpClient.DownloadFile($"{recipientData.RequestUrl}{recipientGuid}", tempFilePath);
                         CryptoEngine.SetCertToStore(tempFilePath, TCL_Store.ADDRESSBOOK_STORE);
                     } finally {
                         Utils.TryDeleteFile(tempFilePath);
                     }
 
-                    _logger.Info().Message($"Сертификат получателя {recepientGuid} успешно установлен")
+                    _logger.Info().Message($"Сертификат получателя {recipientGuid} успешно установлен")
                         .Property("TraceId", message.TraceId).Property("MessageId", message.MessageId).Property("UserId", message.UserId).Property("Origin", origin)
                         .Write();
                 }

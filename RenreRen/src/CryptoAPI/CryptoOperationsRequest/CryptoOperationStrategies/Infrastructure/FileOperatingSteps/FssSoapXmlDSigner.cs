@@ -47,14 +47,14 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
             soapDocument.LoadXml(inputXmlString);
 
             // присоединённая подпись SOAP-документа в формате XmlDSIG
-            var moddifiedSoap = _soapXmlSigner.SignSoapMessage(soapDocument, file);
+            var modifiedSoap = _soapXmlSigner.SignSoapMessage(soapDocument, file);
 
             // Всегда записываем SOAP-документ в файл в кодировке UTF-8 без BOM
             using (var xmlWriter = new XmlTextWriter(outputPath, new UTF8Encoding(false)))
             {
                 // XmlTextWriter adds no indentation by default. Whitespace added after signing
                 // would change what was signed.
-                moddifiedSoap.WriteTo(xmlWriter);
+                modifiedSoap.WriteTo(xmlWriter);
             }
 
             base.Handle(file, outputPath);

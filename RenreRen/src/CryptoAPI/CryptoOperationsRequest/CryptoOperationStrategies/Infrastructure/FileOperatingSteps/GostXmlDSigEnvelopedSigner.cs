@@ -106,15 +106,15 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
         private static string GetDigestMethod(X509Certificate2 certificate)
         {
             // Both using blocks dispose the algorithm objects once the name has been read.
-            using (var privateKey = (GostAsymmetricAlgorithm)certificate.GetPublicKeyAlgorithm())
-            using (var hashAlgorithm = privateKey.CreateHashAlgorithm())
+            using (var publicKey = (GostAsymmetricAlgorithm)certificate.GetPublicKeyAlgorithm())
+            using (var hashAlgorithm = publicKey.CreateHashAlgorithm())
                 return hashAlgorithm.AlgorithmName;
         }
 
         private static string GetSignatureMethod(X509Certificate2 certificate)
         {
-            using (var privateKey = (GostAsymmetricAlgorithm)certificate.GetPublicKeyAlgorithm())
-                return privateKey.SignatureAlgorithm;
+            using (var publicKey = (GostAsymmetricAlgorithm)certificate.GetPublicKeyAlgorithm())
+                return publicKey.SignatureAlgorithm;
         }
     }
 }

@@ -77,25 +77,25 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
         private void InstallAdditionalRecipientCertificates(string certificateSourceUrl, RecipientType recipientType)
         {
             var recipientTypeValue = (int)recipientType;
-            IEnumerable<string> spkis;
+            IEnumerable<string> recipientSkids;
             try
             {
-                spkis = HttpClient.HttpClient.Get<IEnumerable<string>>(
+                recipientSkids = HttpClient.HttpClient.Get<IEnumerable<string>>(
                     $"{certificateSourceUrl}/cryptocontroller/api/crypto/сertificates/recipients/{recipientTypeValue}/skids");
             }
             catch (Exception ex)
             {
                 _logger.Warn(ex, "Ошибка при запроса списка сертификатов для установки.");
-                spkis = null;
+                recipientSkids = null;
             }
 
-            if (spkis != null && spkis.Any(skid => !IsExistRecipientCertificate(skid)))
+            if (recipientSkids != null && recipientSkids.Any(skid => !IsExistRecipientCertificate(skid)))
             {
-                var запрашиваемыеСертификаты = $"{certificateSourceUrl}/cryptocontroller/api/crypto/сertificates/recipients/{recipientTypeValue}";
+                var certificatesUrl = $"{certificateSourceUrl}/cryptocontroller/api/crypto/сertificates/recipients/{recipientTypeValue}";
                 IEnumerable<CertificateInfoVm> certificateInfos;
                 try
                 {
-                    certificateInfos = HttpClient.HttpClient.Get<IEnumerable<CertificateInfoVm>>(запрашиваемыеСертификаты);
+                    certificateInfos = HttpClient.HttpClient.Get<IEnumerable<CertificateInfoVm>>(certificatesUrl);
                 }
                 catch (Exception ex)
                 {
@@ -111,7 +111,7 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
                         foreach (var certificateInfo in certificateInfos)
                         {
                             System.IO.File.WriteAllText(tmpCertFilePath, certificateInfo.CertData);
-                            CryptoEngine.SetCertToStore(tmpCertFilePath, AtclStoreDefiner.GetActlStore(certificateInfo.StoreName));
+                            CryptoEngine.SetCertToStore(tmpCertFilePath, AtclStoreDefiner.GetAtclStore(certificateInfo.StoreName));
                         }
                     }
                     finally

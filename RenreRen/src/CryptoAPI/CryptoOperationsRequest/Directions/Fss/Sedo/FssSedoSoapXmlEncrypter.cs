@@ -63,16 +63,16 @@ public class FssSedoSoapXmlEncrypter : IFssSoapEncrypter
 
         var toEncrypt = XmlHelper.GetContent(soapXmlDocument);
         // Single() throws unless exactly one receiver key id is given.
-        var fnsEncryptCertSkid = file.ReceiverSubjectKeyIds.Single();
+        var recipientSkid = file.ReceiverSubjectKeyIds.Single();
         var encryptedInfo = _cryptoEngine.EncryptData(System.Text.Encoding.UTF8.GetBytes(toEncrypt),
-            fnsEncryptCertSkid, _subjectKeyId, StoreName.AddressBook);
+            recipientSkid, _subjectKeyId, StoreName.AddressBook);
         
         var encryptTemplate = new XmlDocument();
         encryptTemplate.LoadXml(SOAP_ENCRYPT_TEMPLATE);
         
         // Here the template's certificate slot gets the recipient's certificate, unlike the plain
         // encrypter, which uses the sender's.
-        AddRecipientCertificate(encryptTemplate, fnsEncryptCertSkid, nsManager);
+        AddRecipientCertificate(encryptTemplate, recipientSkid, nsManager);
 
         var encryptedDataElement =
             encryptTemplate.SelectSingleNode("//xenc:EncryptedData", nsManager);
