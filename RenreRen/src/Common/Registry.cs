@@ -87,9 +87,9 @@ namespace RenreRen.Common
             int regkey = 0;
             try
             {
-                // 131097 is the Read mask, which already includes QueryValue (1). The view flag
-                // selects the 32-bit or 64-bit registry.
-                status = RegistryUtility.RegOpenKeyEx(inHive, inKeyName, 0, 1 | (int) in32or64key | 131097, out regkey);
+                // The Read mask already includes QueryValue. The view flag selects the 32-bit or
+                // 64-bit registry.
+                status = RegistryUtility.RegOpenKeyEx(inHive, inKeyName, 0, (int) RegSAM.QueryValue | (int) in32or64key | (int) RegSAM.Read, out regkey);
                 if (RegistryConst.ERROR_SUCCESS == status)
                 {
                     uint subKeyCount, valueCount;
@@ -159,8 +159,8 @@ namespace RenreRen.Common
             int regkey = 0;
             try
             {
-                uint status = RegOpenKeyEx(inHive, inKeyName, 0, 1 | (int) in32or64key, out regkey);
-                if (status != 0u)
+                uint status = RegOpenKeyEx(inHive, inKeyName, 0, (int) RegSAM.QueryValue | (int) in32or64key, out regkey);
+                if (status != RegistryConst.ERROR_SUCCESS)
                 {
                     return null;
                 }

@@ -116,7 +116,7 @@ namespace RenreRen.CryptoAPI
                 {
                     continue;
                 }
-                subjectKeyId = (string)item?.SubjectKeyIdentifier;
+                subjectKeyId = item.SubjectKeyIdentifier;
                 break;
             }
             return subjectKeyId;

@@ -53,9 +53,8 @@ namespace RenreRen.FireFox
                 return null;
 
             var fullKeyName = "SOFTWARE\\Mozilla\\Mozilla Firefox\\"+regKeys[0]+"\\Main\\";
-            var installDir = RegistryUtility.GetRegKey64(RegistryConst.HKEY_LOCAL_MACHINE, 
+            return RegistryUtility.GetRegKey64(RegistryConst.HKEY_LOCAL_MACHINE, 
                 fullKeyName, "Install Directory");
-            return installDir;
         }
 
         /// <summary>

@@ -56,14 +56,12 @@ namespace RenreRen.Messaging
             // Loopback only, so neither listener accepts connections from other machines.
             _server = new WebSocketServer(IPAddress.Loopback, Port);
 
-            var baseWebSocketConnector = this;
             // SecureServerCertificate is read once per Init.
-            var webSocketServer = new WebSocketServer(IPAddress.Loopback, SecurePort, true)
+            _secureServer = new WebSocketServer(IPAddress.Loopback, SecurePort, true)
             {
                 SslConfiguration = { ServerCertificate = SecureServerCertificate }
-            }; 
-            baseWebSocketConnector._secureServer = webSocketServer;
-            webSocketServer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Default;
+            };
+            _secureServer.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Default;
         }
 
         

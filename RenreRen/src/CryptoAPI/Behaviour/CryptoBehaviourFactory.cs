@@ -5,15 +5,15 @@ namespace RenreRen.CryptoAPI.Behaviour
     public static class CryptoBehaviourFactory
     {
         /// <summary>
-        /// Maps a provider type code to a behaviour. Any code other than 77 or 80 throws
+        /// Maps a provider type code to a behaviour. Any code other than VipNet's or CryptoPro's throws
         /// ArgumentException.
         /// </summary>
         public static ICryptoBehaviour GetBehaviour(int providerType)
         {
             switch (providerType)
             {
-                case 77: return new VipNetBehaviour();
-                case 80: return new CryptoProBehaviour();
+                case (int)CryptoProvider.VipNet: return new VipNetBehaviour();
+                case (int)CryptoProvider.CryptoPro: return new CryptoProBehaviour();
                 default: throw new ArgumentException("Не поддерживаемый тип крипто-провайдера");
             }
         }

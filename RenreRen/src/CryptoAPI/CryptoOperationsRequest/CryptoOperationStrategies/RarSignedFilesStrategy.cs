@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.Infrastructure;
@@ -54,7 +53,7 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies
             // Single throws unless the request has exactly one signature entry.
             var signer = file.Signes.Single();
 
-            var signResultFileId = signer.SignFileId as Guid? ;
+            var signResultFileId = signer.SignFileId;
             // An attached signature stands in for the file when nothing follows it, so it takes
             // the request's ResultFileId. A detached one keeps its own SignFileId.
             if (!signer.IsDetached && packInRarFile)

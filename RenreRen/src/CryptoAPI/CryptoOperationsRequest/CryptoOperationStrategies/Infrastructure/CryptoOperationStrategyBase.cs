@@ -57,7 +57,7 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
 		/// </summary>
 		public static void AdaptDeprecated(LocalSignRequestFileVm file, string subjectKeyId)
 		{
-			if (file.SignFormat == SignFormat.Undefined && (file.FileOperations & (FileOperation)17) != 0)
+			if (file.SignFormat == SignFormat.Undefined && (file.FileOperations & (FileOperation.Sign | FileOperation.Encrypt)) != 0)
 				file.SignFormat = SignFormat.Cms;
 
 			foreach (var signature in file.Signes.Where(s => string.IsNullOrEmpty(s.SubjectKeyId)))
@@ -78,7 +78,7 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
 			// encrypts. Detached signers met before it are hung off the downloader.
 			foreach (var signInfo in file.Signes)
 			{
-				var signResultFileId = signInfo.SignFileId as Guid?;
+				var signResultFileId = signInfo.SignFileId;
 				if (!signInfo.IsDetached && packInRarFile)
 				{
 					signResultFileId = file.ResultFileId;

@@ -101,8 +101,6 @@ public class FssSoapXmlEncrypter : IFssSoapEncrypter
     private string GetBase64CertificateData()
     {
         var certificate = _cryptoEngine.FindX509CertificateByHexSKID(_subjectKeyId, StoreName.My);
-        var bcertificateData = Convert.ToBase64String(certificate.RawData);
-
-        return bcertificateData;
+        return Convert.ToBase64String(certificate.RawData);
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -60,7 +59,7 @@ public class FssSoapXmlSigner : IFssSoapXmlSigner
 
         var securityNodes = soapMessage.SelectNodes("//wsse:Security", NsManager);
         if (securityNodes != null)
-            foreach (XmlNode securityNode in securityNodes?.Cast<XmlNode> ()!)
+            foreach (XmlNode securityNode in securityNodes)
             {
                 // The actor attribute becomes the KeyInfo Id and the target of the token
                 // reference, so it must match the BinarySecurityToken's id.

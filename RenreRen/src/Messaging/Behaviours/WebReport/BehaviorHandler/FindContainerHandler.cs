@@ -20,7 +20,7 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
 				var response = new FindContainerResponse
 				{
 					ContainerExists = containerExists,
-					ContainerPath = parameter.ProviderType == 77 ? containerName : string.Empty
+					ContainerPath = parameter.ProviderType == (int)CryptoProvider.VipNet ? containerName : string.Empty
 				};
 				return new WebReportResponse
 				{

@@ -13,7 +13,7 @@ namespace RenreRen.Messaging.Behaviours.WebReport.BehaviorHandler
 			return new WebReportResponse
 			{
 				Success = true,
-				Data = allProviders.Where(c => publicProviderTypes.Cast<int>().Contains((int)c.ProviderCode))
+				Data = allProviders.Where(c => publicProviderTypes.Cast<int>().Contains(c.ProviderCode))
 			};
 		}
 	}

@@ -6,11 +6,11 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
 {
     public class FileDownloader : AbstractFileOperation
     {
-        private readonly CryptoAPI.CryptoOperationsRequest.Infrastructure.Abstractions.ICloudFileProvider _cloudFileProvider;
+        private readonly ICloudFileProvider _cloudFileProvider;
         private readonly string _traceId;
         private readonly string _tempFolderPath;
 
-        public FileDownloader(CryptoAPI.CryptoOperationsRequest.Infrastructure.Abstractions.ICloudFileProvider cloudFileProvider, string traceId, string tempFolderPath)
+        public FileDownloader(ICloudFileProvider cloudFileProvider, string traceId, string tempFolderPath)
         {
             _cloudFileProvider = cloudFileProvider;
             _traceId = traceId;

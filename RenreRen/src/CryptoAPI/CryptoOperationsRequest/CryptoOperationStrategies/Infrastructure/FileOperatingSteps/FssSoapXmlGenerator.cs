@@ -81,9 +81,7 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
             // instead of throwing.
             var rawResponse = File.Exists(filePath) ? File.ReadAllBytes(filePath) : null;
 
-            var soapDocument = _soapXmlGenerator.Generate(file, rawResponse);
-
-            return soapDocument;
+            return _soapXmlGenerator.Generate(file, rawResponse);
         }
     }
 }

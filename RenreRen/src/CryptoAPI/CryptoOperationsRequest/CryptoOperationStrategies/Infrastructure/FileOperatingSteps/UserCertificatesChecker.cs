@@ -72,8 +72,7 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
                         VerificationTime = DateTime.Now
                     }
                 };
-                var result = chain.Build(certificate);
-                return result;
+                return chain.Build(certificate);
             }
             catch (Exception ex)
             {

@@ -142,7 +142,7 @@ namespace RenreRen.CryptoAPI.CryptoOperationsRequest.CryptoOperationStrategies.I
             using (var reader = new System.IO.StringReader(document.OuterXml))
             using (var xr = XmlReader.Create(reader, settings, document.BaseURI))
                 transformable.Load(xr);
-            return (transformable);
+            return transformable;
         }
 
         private static string GetHash(byte[] data, X509Certificate2 certificate)
